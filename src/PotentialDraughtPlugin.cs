@@ -2022,7 +2022,7 @@ namespace PotentialDraught
                 // The arguments are rejoined so player names containing spaces arrive intact.
                 string playerName = string.Join(" ", args).Trim();
                 var package = new ZPackage();
-                package.Write(SetAdminPotionPermissionMessage);
+                package.Write(AdminPotionSetPermissionMessage);
                 package.Write(Player.m_localPlayer.GetPlayerID());
                 package.Write(playerName);
                 package.Write(Allowed);

@@ -1,0 +1,54 @@
+// The host's part and no more: like the mod loader it adds the plugin to a GameObject; like the
+// game it starts a hosted world with the local player, then reads lines as the game's console
+// does. A line whose first word is a registered command runs that command; the others are the
+// game's own verbs below.
+using System;
+using System.Globalization;
+using PotentialDraught;
+using UnityEngine;
+
+internal static class Program
+{
+    private static void Main()
+    {
+        // The game runs in its player's culture; here English (United States).
+        CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("en-US");
+        new GameObject("BepInEx_Manager").AddComponent<PotentialDraughtPlugin>();
+        Game.StartWorld();
+        string line;
+        while ((line = System.Console.ReadLine()) != null)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0 || Console.instance.TryRunCommand(line)) continue;
+            switch (words[0])
+            {
+                case "spawn": Spawn(words); break;
+                case "inventory": ListInventory(); break;
+                default: System.Console.WriteLine($"Unknown command '{words[0]}'."); break;
+            }
+        }
+    }
+
+    private static int Number(string[] words, int index, int fallback) =>
+        words.Length > index && int.TryParse(words[index], out int value) ? value : fallback;
+
+    /// <summary>spawn &lt;prefab&gt; [amount] [quality]: puts items into the local inventory.</summary>
+    private static void Spawn(string[] words)
+    {
+        GameObject prefab = words.Length > 1 ? ObjectDB.instance.GetItemPrefab(words[1]) : null;
+        if (prefab == null)
+        {
+            System.Console.WriteLine("Usage: spawn <prefab> [amount] [quality], with a prefab ObjectDB holds.");
+            return;
+        }
+        int amount = Number(words, 2, 1), quality = Number(words, 3, 1);
+        Player.m_localPlayer.GetInventory().AddItem(prefab, amount, quality);
+        System.Console.WriteLine($"Spawned {amount} x {prefab.name} at quality {quality}.");
+    }
+
+    private static void ListInventory()
+    {
+        foreach (ItemDrop.ItemData item in Player.m_localPlayer.GetInventory().GetAllItems())
+            System.Console.WriteLine($"{Localization.instance.Localize(item.m_shared.m_name)} x{item.m_stack}, quality {item.m_quality}");
+    }
+}
