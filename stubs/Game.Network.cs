@@ -48,7 +48,7 @@ public class ZNetPeer
     public readonly List<KeyValuePair<string, object[]>> m_sent = new List<KeyValuePair<string, object[]>>();
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long _uid;
