@@ -4,11 +4,16 @@
 // game's own verbs below.
 using System;
 using System.Globalization;
+using System.Linq;
 using PotentialDraught;
 using UnityEngine;
 
 internal static class Program
 {
+    /// <summary>A frame's time: a binary fraction, so that frames add up to whole durations.</summary>
+    private const float FrameTime = 1f / 128f;
+    private static CraftingStation _forge;
+
     private static void Main()
     {
         // The game runs in its player's culture; here English (United States).
@@ -24,6 +29,8 @@ internal static class Program
             {
                 case "spawn": Spawn(words); break;
                 case "inventory": ListInventory(); break;
+                case "use": Use(words); break;
+                case "upgrade": Upgrade(words); break;
                 default: System.Console.WriteLine($"Unknown command '{words[0]}'."); break;
             }
         }
@@ -50,5 +57,40 @@ internal static class Program
     {
         foreach (ItemDrop.ItemData item in Player.m_localPlayer.GetInventory().GetAllItems())
             System.Console.WriteLine($"{Localization.instance.Localize(item.m_shared.m_name)} x{item.m_stack}, quality {item.m_quality}");
+    }
+
+    private static ItemDrop.ItemData FindItem(string[] words, string usage)
+    {
+        ItemDrop.ItemData item = words.Length < 2 ? null : Player.m_localPlayer.GetInventory().GetAllItems()
+            .FirstOrDefault(i => i.m_dropPrefab.name == words[1]);
+        if (item == null) System.Console.WriteLine($"Usage: {usage}, with an item the inventory holds.");
+        return item;
+    }
+
+    /// <summary>use &lt;prefab&gt;: the local player consumes that item from the inventory.</summary>
+    private static void Use(string[] words)
+    {
+        ItemDrop.ItemData item = FindItem(words, "use <prefab>");
+        if (item == null) return;
+        Player player = Player.m_localPlayer;
+        player.ConsumeItem(player.GetInventory(), item);
+        foreach (StatusEffect effect in player.GetSEMan().GetStatusEffects())
+            System.Console.WriteLine($"Active: {Localization.instance.Localize(effect.m_name)}, {effect.GetRemaningTime():0} s left.");
+    }
+
+    /// <summary>upgrade &lt;prefab&gt;: at the Forge, upgrades that inventory item frame by frame.</summary>
+    private static void Upgrade(string[] words)
+    {
+        ItemDrop.ItemData item = FindItem(words, "upgrade <prefab>");
+        if (item == null) return;
+        Player player = Player.m_localPlayer;
+        if (_forge == null)
+            _forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_forge_potential")).GetComponent<CraftingStation>();
+        player.SetCraftingStation(_forge);
+        InventoryGui gui = InventoryGui.instance;
+        gui.StartUpgrade(item);
+        float elapsed = 0f;
+        for (; gui.IsCrafting; elapsed += FrameTime) gui.UpdateRecipe(player, FrameTime);
+        System.Console.WriteLine($"The upgrade took {elapsed:0.00} s.");
     }
 }

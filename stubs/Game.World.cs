@@ -92,6 +92,7 @@ public static class Game
         prefab.transform.SetParent(_prefabRoot.transform, false);
         ItemDrop drop = prefab.AddComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = name;
+        Localization.instance.AddWord(name.Substring(1), prefabName);
         drop.m_itemData.m_shared.m_itemType = type;
         drop.m_itemData.m_shared.m_maxStackSize = maxStack;
         drop.m_itemData.m_dropPrefab = prefab;
