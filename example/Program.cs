@@ -24,6 +24,8 @@ internal static class Program
             {
                 case "spawn": Spawn(words); break;
                 case "inventory": ListInventory(); break;
+                case "join": Join(words); break;
+                case "stash": Stash(words); break;
                 default: System.Console.WriteLine($"Unknown command '{words[0]}'."); break;
             }
         }
@@ -44,6 +46,31 @@ internal static class Program
         int amount = Number(words, 2, 1), quality = Number(words, 3, 1);
         Player.m_localPlayer.GetInventory().AddItem(prefab, amount, quality);
         System.Console.WriteLine($"Spawned {amount} x {prefab.name} at quality {quality}.");
+    }
+
+    /// <summary>join &lt;name&gt; &lt;identity&gt;: a remote player of that platform identity connects.</summary>
+    private static void Join(string[] words)
+    {
+        if (words.Length != 3)
+        {
+            System.Console.WriteLine("Usage: join <name> <identity>.");
+            return;
+        }
+        ZNetPeer peer = ZNet.instance.Join(words[1], words[2]);
+        System.Console.WriteLine($"{peer.m_playerName} joined as peer {peer.m_uid} ({words[2]}).");
+    }
+
+    /// <summary>stash &lt;prefab&gt; [amount] [stored]: moves items into a new chest; stored: one whose area is not loaded.</summary>
+    private static void Stash(string[] words)
+    {
+        int amount = Number(words, 2, 1);
+        bool stored = words.Length > 3 && words[3] == "stored";
+        if (words.Length < 2 || Container.Stash(words[1], amount, stored) == null)
+        {
+            System.Console.WriteLine("Usage: stash <prefab> [amount] [stored], with that many in one inventory stack.");
+            return;
+        }
+        System.Console.WriteLine($"Stashed {amount} x {words[1]} in a {(stored ? "stored" : "loaded")} chest.");
     }
 
     private static void ListInventory()

@@ -89,6 +89,19 @@ public partial class ZNet : MonoBehaviour
 
     public void AddPlayerInfo(string name, ZDOID characterID) =>
         m_players.Add(new PlayerInfo { m_name = name, m_characterID = characterID });
+
+    /// <summary>A remote player connects: a peer of that platform identity, with its own uid and player id.</summary>
+    public ZNetPeer Join(string name, string identity)
+    {
+        long uid = _uid + 1 + m_peers.Count;
+        var peer = new ZNetPeer
+        {
+            m_uid = uid, m_playerID = uid + 100, m_playerName = name, m_characterID = new ZDOID(uid, 1),
+            m_socket = new ZPlayFabSocket(new PlatformUserID(identity), identity)
+        };
+        AddPeer(peer);
+        return peer;
+    }
 }
 
 public class ZRoutedRpc
@@ -241,6 +254,28 @@ public class Container : MonoBehaviour
     public Inventory m_inventory = new Inventory("Chest", null, 5, 2);
 
     public Inventory GetInventory() => m_inventory;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    /// <summary>
+    /// Moves items of a prefab from a stack of the local inventory into a new chest and returns the
+    /// chest's ZDO (null when no stack holds that many). A stored chest's area is not loaded: only
+    /// its ZDO is left.
+    /// </summary>
+    public static ZDO Stash(string prefabName, int amount, bool stored)
+    {
+        Inventory inventory = Player.m_localPlayer.GetInventory();
+        ItemDrop.ItemData item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab.name == prefabName && i.m_stack >= amount);
+        if (item == null || amount < 1) return null;
+        var chest = new GameObject("Chest");
+        chest.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero);
+        Container container = chest.AddComponent<Container>();
+        container.m_inventory.AddItem(item.m_dropPrefab, amount, item.m_quality);
+        inventory.RemoveItem(item, amount);
+        container.Save();
+        if (stored) Destroy(chest);
+        return container.m_nview.GetZDO();
+    }
 
     private void Save()
     {
