@@ -4,8 +4,11 @@
 // game's own verbs below.
 using System;
 using System.Globalization;
+using System.Linq;
+using HarmonyLib;
 using PotentialDraught;
 using UnityEngine;
+using UnityEngine.UI;
 
 internal static class Program
 {
@@ -24,6 +27,9 @@ internal static class Program
             {
                 case "spawn": Spawn(words); break;
                 case "inventory": ListInventory(); break;
+                case "equip": Equip(words); break;
+                case "drop": Drop(words); break;
+                case "hang": Hang(words); break;
                 default: System.Console.WriteLine($"Unknown command '{words[0]}'."); break;
             }
         }
@@ -46,9 +52,96 @@ internal static class Program
         System.Console.WriteLine($"Spawned {amount} x {prefab.name} at quality {quality}.");
     }
 
+    /// <summary>inventory: refreshes the inventory grid and the hotbar, and lists the items with their slots' glow.</summary>
     private static void ListInventory()
     {
-        foreach (ItemDrop.ItemData item in Player.m_localPlayer.GetInventory().GetAllItems())
-            System.Console.WriteLine($"{Localization.instance.Localize(item.m_shared.m_name)} x{item.m_stack}, quality {item.m_quality}");
+        Player player = Player.m_localPlayer;
+        InventoryGrid grid = UnityEngine.Object.FindObjectsOfType<InventoryGrid>()[0];
+        HotkeyBar hotbar = UnityEngine.Object.FindObjectsOfType<HotkeyBar>()[0];
+        grid.UpdateInventory(player.GetInventory(), player, null);
+        hotbar.Update();
+        foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+        {
+            string slot = item.m_gridPos.x + "," + item.m_gridPos.y;
+            System.Console.WriteLine($"{Localization.instance.Localize(item.m_shared.m_name)} x{item.m_stack}, quality {item.m_quality}" +
+                $"; slot {slot}: {SlotGlow(grid.transform.Find(slot))}" +
+                (hotbar.transform.Find(slot) is Transform key ? "; hotbar: " + SlotGlow(key) : ""));
+        }
+    }
+
+    private static string SlotGlow(Transform slot)
+    {
+        Transform frame = slot.Find("PotentialDraught_SlotGlow");
+        return frame == null || !frame.gameObject.activeSelf ? "frame hidden" :
+            $"frame shown ({frame.childCount / 4} rings), background {slot.Find("TierBackground").GetComponent<Image>().color}";
+    }
+
+    /// <summary>The inventory's item of the prefab named second, or null after printing the usage.</summary>
+    private static ItemDrop.ItemData Find(string[] words)
+    {
+        ItemDrop.ItemData item = Player.m_localPlayer.GetInventory().GetAllItems().Find(i => words.Length > 1 && i.m_dropPrefab.name == words[1]);
+        if (item == null) System.Console.WriteLine($"Usage: {words[0]} <prefab>, with an item of that prefab in the inventory.");
+        return item;
+    }
+
+    /// <summary>The item, unequipped and taken out of the inventory.</summary>
+    private static ItemDrop.ItemData Take(ItemDrop.ItemData item)
+    {
+        Player.m_localPlayer.UnequipItem(item);
+        Player.m_localPlayer.GetInventory().RemoveItem(item);
+        return item;
+    }
+
+    /// <summary>equip &lt;prefab&gt;: equips the item, or unequips it if worn, and prints the player's visual.</summary>
+    private static void Equip(string[] words)
+    {
+        ItemDrop.ItemData item = Find(words);
+        if (item == null) return;
+        if (item.m_equipped) Player.m_localPlayer.UnequipItem(item);
+        else Player.m_localPlayer.EquipItem(item);
+        PrintTree(Player.m_localPlayer.transform.Find("Visual"));
+    }
+
+    /// <summary>drop &lt;prefab&gt;: drops the item into the world and prints it.</summary>
+    private static void Drop(string[] words)
+    {
+        if (Find(words) is ItemDrop.ItemData item)
+            PrintTree(ItemDrop.DropItem(Take(item), item.m_stack, Vector3.zero, Quaternion.identity).transform);
+    }
+
+    /// <summary>hang &lt;prefab&gt;: puts the item on the item stand, or armour on the armour stand, and prints the stand.</summary>
+    private static void Hang(string[] words)
+    {
+        if (Find(words) is not ItemDrop.ItemData item) return;
+        if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Chest or ItemDrop.ItemData.ItemType.Legs
+            or ItemDrop.ItemData.ItemType.Shoulder or ItemDrop.ItemData.ItemType.Utility)
+        {
+            ArmorStand stand = UnityEngine.Object.FindObjectsOfType<ArmorStand>()[0];
+            stand.SetItem(Take(item));
+            PrintTree(stand.transform);
+        }
+        else
+        {
+            ItemStand stand = UnityEngine.Object.FindObjectsOfType<ItemStand>()[0];
+            stand.SetItem(Take(item));
+            PrintTree(stand.transform);
+        }
+    }
+
+    /// <summary>Prints a tree of names, with a scaler's quality, particles' colour (or stopped) and arcs' count and colour.</summary>
+    private static void PrintTree(Transform node, string indent = "")
+    {
+        string notes = "";
+        if (node.GetComponent<ParticleIntensityScaler>() is ParticleIntensityScaler scaler)
+            notes += ", quality " + Traverse.Create(scaler).Field("lastItemDropLevel").GetValue();
+        if (node.GetComponent<ParticleSystem>() is ParticleSystem particles)
+            notes += particles.isPlaying ? ", colour " + particles.startColor : ", stopped";
+        Transform[] children = Enumerable.Range(0, node.childCount).Select(node.GetChild).ToArray();
+        LineRenderer[] arcs = children.Select(c => c.GetComponent<LineRenderer>()).Where(a => a != null).ToArray();
+        if (arcs.Length > 0) notes += $", {arcs.Length} arcs, colour {arcs[0].startColor}";
+        if (!node.gameObject.activeSelf) notes += ", inactive";
+        System.Console.WriteLine(indent + node.name + (notes.Length > 0 ? " (" + notes.Substring(2) + ")" : ""));
+        foreach (Transform child in children.Where(c => c.GetComponent<LineRenderer>() == null))
+            PrintTree(child, indent + "  ");
     }
 }

@@ -2276,6 +2276,7 @@ namespace PotentialDraught
                         ApplyPotentialGlow(item, quality, subtle,
                             GetFallbackParticleKind(itemHash));
                     }
+                    ApplyAnchoredArmorElectricity(__instance, itemHash, quality);
                 }
             }
         }

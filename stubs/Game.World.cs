@@ -7,6 +7,7 @@ using UnityEngine;
 public static class Game
 {
     private static GameObject _prefabRoot;
+    private static GameObject _pieces;
 
     /// <summary>Starts a world; on the first start ObjectDB is readied with the vanilla prefabs.</summary>
     public static Player StartWorld(string playerName = "Host", bool isServer = true, long uid = 1L, long playerID = 101L)
@@ -20,10 +21,12 @@ public static class Game
         Console.instance = new Console();
         if (ObjectDB.instance == null) ReadyObjectDB();
         if (InventoryGui.instance == null) InventoryGui.instance = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+        Pieces();
 
         var playerObject = new GameObject("Player");
         ZNetView nview = playerObject.AddComponent<ZNetView>();
         nview.m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero);
+        Body(playerObject);
         Player player = playerObject.AddComponent<Player>();
         player.Setup(playerID, playerName);
         Player.m_localPlayer = player;
@@ -72,6 +75,38 @@ public static class Game
             ObjectDB.instance.m_recipes.Add(recipe);
         }
         PrefabManager.RaiseVanillaPrefabsAvailable();
+    }
+
+    /// <summary>The world's item and armour stands and the HUD's inventory grid and hotbar, each with a ZDO, new each world.</summary>
+    private static void Pieces()
+    {
+        Object.Destroy(_pieces);
+        _pieces = new GameObject("_Pieces");
+        foreach (System.Type type in new[] { typeof(ItemStand), typeof(ArmorStand), typeof(InventoryGrid), typeof(HotkeyBar) })
+        {
+            GameObject piece = Child(_pieces.transform, type.Name).gameObject;
+            piece.AddComponent<ZNetView>().m_zdo = ZDOMan.instance.CreateNewZDO(Vector3.zero);
+            piece.AddComponent(type);
+        }
+    }
+
+    /// <summary>The player's body: a skinned model over a few bones, and its VisEquipment holding the hands.</summary>
+    private static void Body(GameObject player)
+    {
+        Transform visual = Child(player.transform, "Visual"), hips = Child(visual, "Hips"), spine = Child(hips, "Spine2");
+        SkinnedMeshRenderer body = Child(visual, "body").gameObject.AddComponent<SkinnedMeshRenderer>();
+        body.rootBone = hips;
+        body.bones = new[] { hips, spine, Child(spine, "LeftHand"), Child(spine, "RightHand") };
+        VisEquipment equipment = player.AddComponent<VisEquipment>();
+        equipment.m_leftHand = body.bones[2];
+        equipment.m_rightHand = body.bones[3];
+    }
+
+    private static Transform Child(Transform parent, string name)
+    {
+        Transform child = new GameObject(name).transform;
+        child.SetParent(parent, false);
+        return child;
     }
 
     private static CraftingStation Station(string prefabName, string name, bool upgrader)
