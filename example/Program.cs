@@ -76,11 +76,11 @@ internal static class Program
             $"frame shown ({frame.childCount / 4} rings), background {slot.Find("TierBackground").GetComponent<Image>().color}";
     }
 
-    /// <summary>The inventory's item of the prefab named second, or null after printing the usage.</summary>
-    private static ItemDrop.ItemData Find(string[] words)
+    private static ItemDrop.ItemData FindItem(string[] words, string usage)
     {
-        ItemDrop.ItemData item = Player.m_localPlayer.GetInventory().GetAllItems().Find(i => words.Length > 1 && i.m_dropPrefab.name == words[1]);
-        if (item == null) System.Console.WriteLine($"Usage: {words[0]} <prefab>, with an item of that prefab in the inventory.");
+        ItemDrop.ItemData item = words.Length < 2 ? null : Player.m_localPlayer.GetInventory().GetAllItems()
+            .FirstOrDefault(i => i.m_dropPrefab.name == words[1]);
+        if (item == null) System.Console.WriteLine($"Usage: {usage}, with an item the inventory holds.");
         return item;
     }
 
@@ -95,7 +95,7 @@ internal static class Program
     /// <summary>equip &lt;prefab&gt;: equips the item, or unequips it if worn, and prints the player's visual.</summary>
     private static void Equip(string[] words)
     {
-        ItemDrop.ItemData item = Find(words);
+        ItemDrop.ItemData item = FindItem(words, "equip <prefab>");
         if (item == null) return;
         if (item.m_equipped) Player.m_localPlayer.UnequipItem(item);
         else Player.m_localPlayer.EquipItem(item);
@@ -105,14 +105,14 @@ internal static class Program
     /// <summary>drop &lt;prefab&gt;: drops the item into the world and prints it.</summary>
     private static void Drop(string[] words)
     {
-        if (Find(words) is ItemDrop.ItemData item)
+        if (FindItem(words, "drop <prefab>") is ItemDrop.ItemData item)
             PrintTree(ItemDrop.DropItem(Take(item), item.m_stack, Vector3.zero, Quaternion.identity).transform);
     }
 
     /// <summary>hang &lt;prefab&gt;: puts the item on the item stand, or armour on the armour stand, and prints the stand.</summary>
     private static void Hang(string[] words)
     {
-        if (Find(words) is not ItemDrop.ItemData item) return;
+        if (FindItem(words, "hang <prefab>") is not ItemDrop.ItemData item) return;
         if (item.m_shared.m_itemType is ItemDrop.ItemData.ItemType.Chest or ItemDrop.ItemData.ItemType.Legs
             or ItemDrop.ItemData.ItemType.Shoulder or ItemDrop.ItemData.ItemType.Utility)
         {
