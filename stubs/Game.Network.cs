@@ -216,8 +216,6 @@ public class ZDOMan
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }
-
-    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 }
 
 public static class ZDOVars

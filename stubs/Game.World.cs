@@ -66,7 +66,6 @@ public static class Game
             ItemDrop drop = prefab.GetComponent<ItemDrop>();
             ItemDrop.ItemData.ItemType type = drop.m_itemData.m_shared.m_itemType;
             if (type == ItemDrop.ItemData.ItemType.Consumable || type == ItemDrop.ItemData.ItemType.Material) continue;
-            drop.m_itemData.m_shared.m_maxQuality = 100;
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_" + prefab.name;
             recipe.m_item = drop;

@@ -141,8 +141,6 @@ namespace UnityEngine
                 child.gameObject.CopyTree(ct);
             return copy;
         }
-
-        public static GameObject Find(string name) => live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 
     public class Component : Object
@@ -203,7 +201,6 @@ namespace UnityEngine
 
         public void SetAsFirstSibling() { if (parent != null) { parent.children.Remove(this); parent.children.Insert(0, this); } }
         public void SetAsLastSibling() { if (parent != null) { parent.children.Remove(this); parent.children.Add(this); } }
-        public int GetSiblingIndex() => parent == null ? 0 : parent.children.IndexOf(this);
 
         // Rotations are kept but not applied: the stand-in places things by position and scale.
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
@@ -354,7 +351,6 @@ namespace UnityEngine
         public bool HasProperty(string property) => _properties.ContainsKey(property);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void SetColor(string property, Color color) => _properties[property] = color;
-        public Color GetColor(string property) => _properties.TryGetValue(property, out object v) && v is Color c ? c : default(Color);
         public void SetTexture(string property, Texture texture) => _properties[property] = texture;
         public Texture GetTexture(string property) => _properties.TryGetValue(property, out object v) ? v as Texture : null;
     }
@@ -392,11 +388,10 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            return new Sprite { texture = texture, rect = rect, name = texture.name };
+            return new Sprite { texture = texture, name = texture.name };
         }
     }
 
@@ -481,17 +476,11 @@ namespace UnityEngine
         public ShapeModule shape;
         public Color startColor = Color.white;
         public float emissionRate = 10f;
-        public int particleCount;
         public bool isPlaying { get; private set; } = true;
 
         public void Play(bool withChildren) => isPlaying = true;
-        public void Clear(bool withChildren) => particleCount = 0;
-
-        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior)
-        {
-            isPlaying = false;
-            if (behavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
-        }
+        public void Clear(bool withChildren) { }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => isPlaying = false;
     }
 
     public class Collider : Component
@@ -527,6 +516,5 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 }
