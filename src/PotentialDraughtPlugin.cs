@@ -1103,6 +1103,10 @@ namespace PotentialDraught
             ArmorQualityState state;
             if (!ArmorQualities.TryGetValue(equipment, out state))
             {
+                // Entries of destroyed equipment are dropped as new ones come, so the table holds
+                // only live humanoids.
+                foreach (VisEquipment stale in new List<VisEquipment>(ArmorQualities.Keys))
+                    if (stale == null) ArmorQualities.Remove(stale);
                 state = new ArmorQualityState();
                 ArmorQualities[equipment] = state;
             }
@@ -1328,12 +1332,12 @@ namespace PotentialDraught
         }
 
         /// <summary>
-        /// Client-side dispatch for the server-to-client message types 3, 4, 6 and 8; other types
-        /// are logged and ignored.
+        /// Client-side dispatch for the server-to-client message types 3, 4, 6 and 8; messages from
+        /// any peer but the server are dropped, and other types are logged and ignored.
         /// </summary>
         private static IEnumerator AdminPotionPermissionClientReceive(long sender, ZPackage package)
         {
-            if (package == null) yield break;
+            if (package == null || sender != GetServerPeerUid()) yield break;
             byte messageType = package.ReadByte();
             if (messageType == AdminPotionSyncPermissionMessage)
             {
@@ -1859,7 +1863,8 @@ namespace PotentialDraught
         private static void RPC_SyncAdminPotionPermission(long sender,
             long playerId, bool allowed)
         {
-            if (Player.m_localPlayer == null || Player.m_localPlayer.GetPlayerID() != playerId)
+            if (sender != GetServerPeerUid() || Player.m_localPlayer == null ||
+                Player.m_localPlayer.GetPlayerID() != playerId)
                 return;
             _localAdminPotionUseAllowed = allowed;
         }
@@ -1867,7 +1872,8 @@ namespace PotentialDraught
         private static void RPC_AdminPotionCommandResult(long sender,
             long requestingPlayerId, string message)
         {
-            if (Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == requestingPlayerId)
+            if (sender == GetServerPeerUid() && Player.m_localPlayer != null &&
+                Player.m_localPlayer.GetPlayerID() == requestingPlayerId)
                 Console.instance?.Print(message);
         }
 

@@ -74,6 +74,8 @@ namespace Tests
             Result("maximumitemquality 25");
 
             BobsClient();
+            Rpc.ReceiveAsClient(3L, sync);
+            Assert.Equal(25, PotentialDraughtPlugin.MaximumItemQuality);
             Rpc.ReceiveAsClient(1L, sync);
             Assert.Equal(30, PotentialDraughtPlugin.MaximumItemQuality);
             Rpc.ReceiveAsClient(1L, rejection);
@@ -99,6 +101,11 @@ namespace Tests
             GiveAdminDraughts(1);
             ItemDrop.ItemData draught = client.GetInventory().GetAllItems().Single();
             const string refused = "You are not authorized to use admin potions.";
+            client.ConsumeItem(client.GetInventory(), draught);
+            Assert.Equal(refused, client.m_messages.Last());
+            AccessTools.Method(typeof(PotentialDraughtPlugin), "RegisterAdminPotionRpcs").Invoke(null, null);
+            Rpc.ReceiveAsClient(3L, allowed);
+            ZRoutedRpc.instance.HandleRoutedRPC(3L, "PotentialDraught_SyncAdminPotionPermission", client.GetPlayerID(), true);
             client.ConsumeItem(client.GetInventory(), draught);
             Assert.Equal(refused, client.m_messages.Last());
             client.m_messages.Clear();
@@ -183,6 +190,7 @@ namespace Tests
             Player client = BobsClient();
             GiveAdminDraughts(2);
             Rpc.ReceiveAsClient(1L, Package(8, client.GetPlayerID()));
+            Rpc.ReceiveAsClient(3L, purge);
             Assert.Equal(2, AdminDraughts(client.GetInventory()));
             Rpc.ReceiveAsClient(1L, purge);
             Assert.Equal(0, AdminDraughts(client.GetInventory()));
