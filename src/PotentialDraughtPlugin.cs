@@ -1106,7 +1106,9 @@ namespace PotentialDraught
                 // Entries of destroyed equipment are dropped as new ones come, so the table holds
                 // only live humanoids.
                 foreach (VisEquipment stale in new List<VisEquipment>(ArmorQualities.Keys))
+                {
                     if (stale == null) ArmorQualities.Remove(stale);
+                }
                 state = new ArmorQualityState();
                 ArmorQualities[equipment] = state;
             }
