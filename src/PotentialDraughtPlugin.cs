@@ -589,24 +589,21 @@ namespace PotentialDraught
                 if (element == null) continue;
                 Vector2i position = element.Position;
                 ItemDrop.ItemData item = inventory.GetItemAt(position.x, position.y);
-                var buttonField = InventoryElementButtonField;
-                UnityEngine.UI.Button button = buttonField?.GetValue(element) as UnityEngine.UI.Button;
+                Button button = InventoryElementButtonField?.GetValue(element) as Button;
                 ConfigureItemIconGlow(button == null ? null : button.gameObject, item?.m_quality ?? 0);
             }
         }
 
         private static void UpdateHotkeyIconGlows(HotkeyBar hotkeyBar)
         {
-            var elementsField = HotkeyElementsField;
-            var itemsField = HotkeyItemsField;
-            var objectField = HotkeyElementObjectField;
-            IList elements = elementsField?.GetValue(hotkeyBar) as IList;
-            IList items = itemsField?.GetValue(hotkeyBar) as IList;
+            IList elements = HotkeyElementsField?.GetValue(hotkeyBar) as IList;
+            IList items = HotkeyItemsField?.GetValue(hotkeyBar) as IList;
             if (elements == null) return;
             for (int i = 0; i < elements.Count; i++)
             {
                 object element = elements[i];
-                GameObject slot = element == null ? null : objectField?.GetValue(element) as GameObject;
+                GameObject slot = element == null ? null :
+                    HotkeyElementObjectField?.GetValue(element) as GameObject;
                 ItemDrop.ItemData item = items != null && i < items.Count
                     ? items[i] as ItemDrop.ItemData : null;
                 ConfigureItemIconGlow(slot, item?.m_quality ?? 0);
@@ -861,8 +858,7 @@ namespace PotentialDraught
 
         private static void RemoveBodyArmorGlow(VisEquipment equipment, string slot)
         {
-            var bodyField = VisEquipmentBodyModelField;
-            SkinnedMeshRenderer body = bodyField?.GetValue(equipment) as
+            SkinnedMeshRenderer body = VisEquipmentBodyModelField?.GetValue(equipment) as
                 SkinnedMeshRenderer;
             if (body != null && body.transform.parent != null)
             {
@@ -888,8 +884,7 @@ namespace PotentialDraught
         /// </summary>
         private static Transform FindArmorBone(VisEquipment equipment, bool upperBody)
         {
-            var boneField = VisEquipmentBoneMapField;
-            Dictionary<string, Transform> bones = boneField?.GetValue(equipment) as
+            Dictionary<string, Transform> bones = VisEquipmentBoneMapField?.GetValue(equipment) as
                 Dictionary<string, Transform>;
             if (bones == null || bones.Count == 0) return null;
 
@@ -1089,8 +1084,7 @@ namespace PotentialDraught
 
         private static ZDO GetEquipmentZdo(VisEquipment equipment)
         {
-            var nviewField = VisEquipmentNetViewField;
-            ZNetView netView = nviewField?.GetValue(equipment) as ZNetView;
+            ZNetView netView = VisEquipmentNetViewField?.GetValue(equipment) as ZNetView;
             return netView?.GetZDO();
         }
 
@@ -1123,8 +1117,7 @@ namespace PotentialDraught
             state.UtilityHash = GetItemHash(utility);
             state.UtilityQuality = utility?.m_quality ?? 0;
 
-            var nviewField = VisEquipmentNetViewField;
-            ZNetView netView = nviewField?.GetValue(equipment) as ZNetView;
+            ZNetView netView = VisEquipmentNetViewField?.GetValue(equipment) as ZNetView;
             ZDO zdo = netView?.GetZDO();
             // Only the ZDO owner writes, so remote copies never overwrite the owner's values.
             // Local tracking above is updated for every instance either way.
@@ -1178,8 +1171,7 @@ namespace PotentialDraught
             ItemDrop.ItemData leftBack, ItemDrop.ItemData rightBack)
         {
             if (equipment == null) return;
-            var nviewField = VisEquipmentNetViewField;
-            ZNetView netView = nviewField?.GetValue(equipment) as ZNetView;
+            ZNetView netView = VisEquipmentNetViewField?.GetValue(equipment) as ZNetView;
             ZDO zdo = netView?.GetZDO();
             if (zdo == null || !netView.IsOwner()) return;
             zdo.Set(LeftHandQualityZdoKey, leftHand?.m_quality ?? 0);
@@ -1606,8 +1598,7 @@ namespace PotentialDraught
             if (TryGetPeerPlatformUserId(peer, out platformUserId))
                 return platformUserId.ToString();
 
-            var socketField = ZNetPeerSocketField;
-            ISocket socket = socketField?.GetValue(peer) as ISocket;
+            ISocket socket = ZNetPeerSocketField?.GetValue(peer) as ISocket;
             string hostName = socket?.GetHostName()?.Trim();
             if (!string.IsNullOrEmpty(hostName)) return hostName;
             if (!string.IsNullOrWhiteSpace(peer.m_playfabId))
@@ -1677,8 +1668,7 @@ namespace PotentialDraught
             if (TryGetPeerPlatformUserId(peer, out platformUserId) &&
                 ZNet.instance.PlayerIsAdmin(platformUserId))
                 return true;
-            var socketField = ZNetPeerSocketField;
-            ISocket socket = socketField?.GetValue(peer) as ISocket;
+            ISocket socket = ZNetPeerSocketField?.GetValue(peer) as ISocket;
             return socket != null && ZNet.instance.IsAdmin(socket.GetHostName());
         }
 
