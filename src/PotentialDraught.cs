@@ -362,7 +362,7 @@ namespace PotentialDraught
                                         Random.Range(-_areaScale.z, _areaScale.z));
                 Vector3 dir = Random.onUnitSphere;
                 float len = Random.Range(0.035f, 0.085f);
-                Vector3 end = a + Vector3.Scale(dir * len, Vector3.one);
+                Vector3 end = a + dir * len;
                 // The midpoint is jittered by up to 0.012 to give the arc a kink.
                 Vector3 b = Vector3.Lerp(a, end, 0.5f) + Random.insideUnitSphere * 0.012f;
 

@@ -1452,7 +1452,7 @@ namespace PotentialDraught
             // Spawned chests and other containers carry live item data.
             // Mutate the loaded instances and call Container.Save so the server,
             // not only a stale ZDO copy, writes the purge back to disk.
-            foreach (Container container in UnityEngine.Object.FindObjectsOfType<Container>())
+            foreach (Container container in Object.FindObjectsOfType<Container>())
             {
                 int containerRemoved = RemoveAdminPotionItems(container.GetInventory());
                 if (containerRemoved <= 0) continue;
@@ -1613,13 +1613,12 @@ namespace PotentialDraught
             ZPlayFabSocket playFabSocket = peer?.m_socket as ZPlayFabSocket;
             if (playFabSocket == null || PlayFabSocketPlatformUserIdField == null)
                 return false;
-            object value = PlayFabSocketPlatformUserIdField.GetValue(playFabSocket);
-            if (!(value is Splatform.PlatformUserID) ||
-                !((Splatform.PlatformUserID)value).IsValid)
+            if (!(PlayFabSocketPlatformUserIdField.GetValue(playFabSocket) is
+                    Splatform.PlatformUserID value) || !value.IsValid)
             {
                 return false;
             }
-            platformUserId = (Splatform.PlatformUserID)value;
+            platformUserId = value;
             return true;
         }
 
@@ -1633,7 +1632,7 @@ namespace PotentialDraught
             if (ZRoutedRpc.instance != null && RoutedRpcGetServerPeerIdMethod != null)
             {
                 object result = RoutedRpcGetServerPeerIdMethod.Invoke(ZRoutedRpc.instance, null);
-                if (result is long && (long)result != 0L) return (long)result;
+                if (result is long serverPeerId && serverPeerId != 0L) return serverPeerId;
             }
             if (ZNet.instance == null) return 0L;
             if (ZNet.instance.IsServer()) return ZNet.GetUID();
@@ -1921,11 +1920,11 @@ namespace PotentialDraught
                 }
                 // Registration is repeated here because the world session may have started after
                 // the items were registered.
-                PotentialDraughtPlugin.RegisterAdminPotionRpcs();
+                RegisterAdminPotionRpcs();
                 var package = new ZPackage();
-                package.Write(PotentialDraughtPlugin.RequestAdminPotionPurgeMessage);
+                package.Write(RequestAdminPotionPurgeMessage);
                 package.Write(Player.m_localPlayer.GetPlayerID());
-                PotentialDraughtPlugin.SendAdminPotionRequestToServer(package);
+                SendAdminPotionRequestToServer(package);
                 Console.instance?.Print(
                     "Requesting removal of all admin potions from other players and world storage...");
             }
@@ -2193,7 +2192,7 @@ namespace PotentialDraught
             /// and resets the same flags. Returning the exception unchanged keeps the original
             /// error propagating.
             /// </summary>
-            private static System.Exception Finalizer(System.Exception __exception,
+            private static Exception Finalizer(Exception __exception,
                 PatchState __state)
             {
                 Restore(__state);
@@ -2358,7 +2357,7 @@ namespace PotentialDraught
                 Restore(__state);
             }
 
-            private static System.Exception Finalizer(System.Exception __exception,
+            private static Exception Finalizer(Exception __exception,
                 QualityState __state)
             {
                 Restore(__state);
@@ -2524,7 +2523,7 @@ namespace PotentialDraught
                     ref ___m_upgraderDurationPerLevel, __state);
             }
 
-            private static System.Exception Finalizer(System.Exception __exception,
+            private static Exception Finalizer(Exception __exception,
                 ref float ___m_upgraderDuration, ref float ___m_upgraderDurationPerLevel,
                 DurationState __state)
             {
