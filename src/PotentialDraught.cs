@@ -211,7 +211,8 @@ namespace PotentialDraught
             // changes do not leak into shared materials. Inactive children are included.
             foreach (var renderer in GetComponentsInChildren<Renderer>(true))
             {
-                bool isSurfaceGlow = renderer.gameObject.name.StartsWith("PotentialDraught_SurfaceGlow_");
+                bool isSurfaceGlow = renderer.gameObject.name.StartsWith(
+                    PotentialDraughtPlugin.SurfaceGlowPrefix);
                 foreach (var material in renderer.materials)
                 {
                     // _EmissionColor needs the _EMISSION keyword turned on to have any effect. The

@@ -45,7 +45,7 @@ namespace PotentialDraught
         private static GameObject _frostnerFogContainerTemplate;
         private static GameObject _shieldParticleTemplate;
         private static GameObject _fistParticleTemplate;
-        private const string SurfaceGlowPrefix = "PotentialDraught_SurfaceGlow_";
+        internal const string SurfaceGlowPrefix = "PotentialDraught_SurfaceGlow_";
         private const string ArmorElectricPrefix = "PotentialDraught_ArmorElectric_";
         private const string FistFogName = "PotentialDraught_FistFog";
         private const string ChestQualityZdoKey   = "PotentialDraught_ChestQuality";
@@ -2152,7 +2152,7 @@ namespace PotentialDraught
                         if (configuredLevels > 1)
                         {
                             __state.UpgradeItem = ___m_craftUpgradeItem;
-                        __state.OriginalQuality = ___m_craftUpgradeItem.m_quality;
+                            __state.OriginalQuality = ___m_craftUpgradeItem.m_quality;
                             __state.QualityChanged = true;
                             // The quality is raised by configuredLevels - 1, not configuredLevels,
                             // and only while the native crafting call runs; Restore writes the
