@@ -358,17 +358,17 @@ namespace PotentialDraught
 
                 // The start point lies inside a box of ±_areaScale in local space, because
                 // useWorldSpace is off. Each arc is 0.035–0.085 long.
-                Vector3 a = new Vector3(Random.Range(-_areaScale.x, _areaScale.x),
-                                        Random.Range(-_areaScale.y, _areaScale.y),
-                                        Random.Range(-_areaScale.z, _areaScale.z));
+                Vector3 start = new Vector3(Random.Range(-_areaScale.x, _areaScale.x),
+                                            Random.Range(-_areaScale.y, _areaScale.y),
+                                            Random.Range(-_areaScale.z, _areaScale.z));
                 Vector3 dir = Random.onUnitSphere;
                 float len = Random.Range(0.035f, 0.085f);
-                Vector3 end = a + dir * len;
+                Vector3 end = start + dir * len;
                 // The midpoint is jittered by up to 0.012 to give the arc a kink.
-                Vector3 b = Vector3.Lerp(a, end, 0.5f) + Random.insideUnitSphere * 0.012f;
+                Vector3 middle = Vector3.Lerp(start, end, 0.5f) + Random.insideUnitSphere * 0.012f;
 
-                arc.SetPosition(0, a);
-                arc.SetPosition(1, b);
+                arc.SetPosition(0, start);
+                arc.SetPosition(1, middle);
                 arc.SetPosition(2, end);
                 // About 18% of arcs are hidden on each refresh, which adds to the flicker.
                 arc.enabled = Random.value > 0.18f;

@@ -1138,14 +1138,14 @@ namespace PotentialDraught
         {
             if (equipment == null || itemHash == 0) return originalQuality;
             int quality = originalQuality;
-            ArmorQualityState loaded;
-            if (ArmorQualities.TryGetValue(equipment, out loaded))
+            ArmorQualityState tracked;
+            if (ArmorQualities.TryGetValue(equipment, out tracked))
             {
-                if (loaded.ChestHash == itemHash) quality = Mathf.Max(quality, loaded.ChestQuality);
-                if (loaded.LegHash == itemHash) quality = Mathf.Max(quality, loaded.LegQuality);
-                if (loaded.HelmetHash == itemHash) quality = Mathf.Max(quality, loaded.HelmetQuality);
-                if (loaded.ShoulderHash == itemHash) quality = Mathf.Max(quality, loaded.ShoulderQuality);
-                if (loaded.UtilityHash == itemHash) quality = Mathf.Max(quality, loaded.UtilityQuality);
+                if (tracked.ChestHash == itemHash) quality = Mathf.Max(quality, tracked.ChestQuality);
+                if (tracked.LegHash == itemHash) quality = Mathf.Max(quality, tracked.LegQuality);
+                if (tracked.HelmetHash == itemHash) quality = Mathf.Max(quality, tracked.HelmetQuality);
+                if (tracked.ShoulderHash == itemHash) quality = Mathf.Max(quality, tracked.ShoulderQuality);
+                if (tracked.UtilityHash == itemHash) quality = Mathf.Max(quality, tracked.UtilityQuality);
             }
             ZDO zdo = GetEquipmentZdo(equipment);
             if (zdo != null)
